@@ -24,7 +24,7 @@ namespace SharpSword
 
 		private static ModuleManager _instance;
 
-		private static readonly string CROSSWIRE_FTP = @"ftp://ftp.crosswire.org/pub/sword/raw/";
+		private static readonly string CROSSWIRE_FTP = Environment.GetEnvironmentVariable("CROSSWIRE_FTP") ?? @"ftp://ftp.crosswire.org/pub/sword/raw/";
 		private static readonly string SWORD_APPDATA = GetSwordAppDataPath();
 		private static readonly string SWORD_MODD = Path.Combine(SWORD_APPDATA, "mods.d");
 
@@ -35,7 +35,7 @@ namespace SharpSword
 		{
 			if (Environment.OSVersion.Platform == PlatformID.Unix)
 			{
-				return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".sword");
+				return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".sword");
 			}
 			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sword");
 		}
