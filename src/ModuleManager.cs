@@ -198,6 +198,7 @@ namespace SharpSword
                 string destFilePath = EnsureWithinDirectory(swordModulePath, Path.Combine(swordModulePath, ftpFileName));
 
 				bool fileDownloaded = false;
+				int timeouts = 0;
                 while (!fileDownloaded)
                 {
                     try
@@ -207,8 +208,8 @@ namespace SharpSword
                     }
 					catch (WebException e)
 					{
-						//if the timeout exception happens we'll just try again.
-						if (e.Status != WebExceptionStatus.Timeout)
+						//if the timeout exception happens we'll try again, three attempts in all.
+						if (e.Status != WebExceptionStatus.Timeout || ++timeouts == 3)
 						{
 							throw;
 						}
