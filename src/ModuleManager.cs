@@ -85,7 +85,7 @@ namespace SharpSword
 						() => new Ftp(),
 						(string path) => new ModuleConfig(path),
 						new DirectoryWrapper(), 
-						(string path) => new SharpSword.reader.BibleZtextReader(path, "en", true, "kjv"),
+						(string path) => new BibleZtextReader(path, "en", true, "kjv"),
 						new FileWrapper()
 					);
 				}
