@@ -117,8 +117,7 @@ namespace SharpSword
 
 		private IModuleConfig GetModuleConfig(string moduleName)
 		{
-			string swordModulesFolder = Path.Combine(SWORD_APPDATA, "mods.d");
-			string modulePath = Path.Combine(swordModulesFolder, moduleName + ".conf");
+			string modulePath = Path.Combine(SWORD_MODD, moduleName + ".conf");
 			return _moduleConfigFactory(modulePath);
 		}
 
@@ -168,7 +167,7 @@ namespace SharpSword
 			IFtp ftp = _ftpFactory();
 			
 			string crosswireConfFileName = CombineUris(CROSSWIRE_FTP, "mods.d/", moduleName + ".conf");
-			string swordConfFileName = Path.Combine(SWORD_APPDATA, "mods.d", moduleName + ".conf.tmp");
+			string swordConfFileName = Path.Combine(SWORD_MODD, moduleName + ".conf.tmp");
 
 			ftp.DownloadFile(crosswireConfFileName, swordConfFileName);
 
